@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using VirtualInfrastructure.Utils;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -72,9 +74,10 @@ namespace EvteTo.Vim.Client.Tests
 
         /// <summary>
         /// StartUp, Login, then the message loop until the final status disposes the client. Each
-        /// event comes back as its status and, when one came, its detail.
+        /// event comes back as its status and, when one came, its detail; a message box as "Box"
+        /// and its caption and text. onStatus sees each "Status" text as it comes.
         /// </summary>
-        public static List<Tuple<string, object>> Login(Dictionary<string, string> specMap, string[] args, Action<VimClient> afterLogin = null)
+        public static List<Tuple<string, object>> Login(Dictionary<string, string> specMap, string[] args, Action<VimClient, object> onStatus = null)
         {
             List<Tuple<string, object>> events = new List<Tuple<string, object>>();
             OnUiThread(() =>
@@ -83,43 +86,61 @@ namespace EvteTo.Vim.Client.Tests
                 client.StartUp(specMap, args, (status, details) =>
                 {
                     events.Add(Tuple.Create(status, details.Length > 0 ? details[0] : null));
-                    if (status != "Status")
+                    if (status == "Status" && onStatus != null)
+                    {
+                        onStatus(client, details[0]);
+                    }
+                    else if (status != "Status")
                     {
                         client.Dispose();
                     }
                 });
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                client.Login(specMap);
-                if (afterLogin != null)
+                using (new BoxCloser(box => events.Add(Tuple.Create("Box", (object)box))))
                 {
-                    afterLogin(client);
+                    if (client.Login(specMap) == 0)
+                    {
+                        Application.Run();
+                    }
                 }
-                Application.Run();
             });
             return events;
         }
 
-        /// <summary>
-        /// Closes the next message box that shows on this thread; the result gives its caption and
-        /// text, or null while none has shown.
-        /// </summary>
-        public static Func<string> CloseNextBox()
+        /// <summary>Reads the log while it is still open for writing.</summary>
+        public static string ReadLog()
         {
-            string box = null;
-            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (sender, e) =>
+            using (FileStream stream = new FileStream(Log.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                foreach (Form form in Application.OpenForms)
-                {
-                    FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                    box = form.Text + ": " + (text != null ? text.GetValue(form) : null);
-                    timer.Stop();
-                    form.Close();
-                    break;
-                }
-            };
-            timer.Start();
-            return () => box;
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Closes each message box that shows on this thread while it lives, and hands on its caption
+    /// and text.
+    /// </summary>
+    public class BoxCloser : System.Windows.Forms.Timer
+    {
+        private readonly Action<string> _shown;
+
+        public BoxCloser(Action<string> shown)
+        {
+            _shown = shown;
+            Interval = 50;
+            Start();
+        }
+
+        protected override void OnTick(EventArgs e)
+        {
+            foreach (Form form in Application.OpenForms)
+            {
+                FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                _shown(form.Text + ": " + (text != null ? text.GetValue(form) : null));
+                form.Close();
+                return;
+            }
         }
     }
 }

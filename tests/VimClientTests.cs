@@ -46,8 +46,8 @@ namespace EvteTo.Vim.Client.Tests
             return events[events.Count - 1];
         }
 
-        /// <summary>A listener that takes connections and never answers; set once one is taken.</summary>
-        private static TcpListener Silent(ManualResetEventSlim accepted)
+        /// <summary>A listener that takes connections and never answers.</summary>
+        private static TcpListener Silent()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -59,7 +59,6 @@ namespace EvteTo.Vim.Client.Tests
                     while (true)
                     {
                         held.Add(listener.AcceptTcpClient());
-                        accepted.Set();
                     }
                 }
                 catch (SocketException)
@@ -83,14 +82,13 @@ namespace EvteTo.Vim.Client.Tests
         public void WrongPasswordIsInvalidLoginWithTheServersMessage()
         {
             Dialogs.PopupMessagesEnabled = true;
-            Func<string> box = null;
-            var events = Launcher.Login(Map("wrong"), new string[0], client => box = Launcher.CloseNextBox());
+            var events = Launcher.Login(Map("wrong"), new string[0]);
+            Assert.EndsWith(": The user name or password is wrong.", (string)events[2].Item2);
             Assert.Equal("InvalidLogin", Final(events).Item1);
             Assert.IsType<Vmomi.Fault.InvalidLogin>(Final(events).Item2);
-            Assert.EndsWith(": The user name or password is wrong.", box());
 
             Dialogs.PopupMessagesEnabled = false;
-            events = Launcher.Login(Map("wrong"), new string[0], client => client.SendLoginErrors = false);
+            events = Launcher.Login(Map("wrong"), new string[0], (client, text) => client.SendLoginErrors = false);
             Assert.Equal(Tuple.Create("InvalidLogin", (object)null), Final(events));
         }
 
@@ -98,11 +96,11 @@ namespace EvteTo.Vim.Client.Tests
         public void NoServerFailsWithConnectionErrorNamingTheHost()
         {
             Dialogs.PopupMessagesEnabled = true;
-            Func<string> box = null;
-            var events = Launcher.Login(Map("secret", Launcher.FreePort()), new string[0], client => box = Launcher.CloseNextBox());
+            var events = Launcher.Login(Map("secret", Launcher.FreePort()), new string[0]);
+            Assert.Equal("Box", events[1].Item1);
+            Assert.Contains(": Error connecting to 127.0.0.1: ", (string)events[1].Item2);
             Assert.Equal("Failed", Final(events).Item1);
             Assert.IsType<ConnectionError>(Final(events).Item2);
-            Assert.Contains(": Error connecting to 127.0.0.1: ", box());
         }
 
         [Fact]
@@ -129,39 +127,33 @@ namespace EvteTo.Vim.Client.Tests
         [Fact]
         public void TimeoutsFromTheMapAndTheCommandLineEndAWaitingLogin()
         {
-            using (ManualResetEventSlim accepted = new ManualResetEventSlim())
-            {
-                TcpListener silent = Silent(accepted);
-                int port = ((IPEndPoint)silent.LocalEndpoint).Port;
-                var map = Map("secret", port);
-                map["timeoutSecs"] = "1";
-                Assert.Equal("Failed", Final(Launcher.Login(map, new string[0])).Item1);
+            TcpListener silent = Silent();
+            var map = Map("secret", ((IPEndPoint)silent.LocalEndpoint).Port);
+            map["timeoutSecs"] = "1";
+            Assert.Equal("Failed", Final(Launcher.Login(map, new string[0])).Item1);
 
-                map["timeoutSecs"] = "100";
-                Assert.Equal("Failed", Final(Launcher.Login(map, new[] { "-sync-timeout", "1" })).Item1);
-                Assert.Equal("Failed", Final(Launcher.Login(map, new[] { "-async-timeout", "1" })).Item1);
-                silent.Stop();
-            }
+            map["timeoutSecs"] = "100";
+            Assert.Equal("Failed", Final(Launcher.Login(map, new[] { "-sync-timeout", "1" })).Item1);
+            Assert.Equal("Failed", Final(Launcher.Login(map, new[] { "-async-timeout", "1" })).Item1);
+            silent.Stop();
         }
 
         [Fact]
         public void CancelWhileTheLoginWaitsIsCancelled()
         {
-            using (ManualResetEventSlim accepted = new ManualResetEventSlim())
+            TcpListener silent = Silent();
+            bool canCancel = false;
+            var events = Launcher.Login(Map("secret", ((IPEndPoint)silent.LocalEndpoint).Port), new string[0], (client, text) =>
             {
-                TcpListener silent = Silent(accepted);
-                var map = Map("secret", ((IPEndPoint)silent.LocalEndpoint).Port);
-                bool canCancel = false;
-                var events = Launcher.Login(map, new string[0], client =>
+                if (((string)text).StartsWith("Logging in"))
                 {
-                    Assert.True(accepted.Wait(10000));
                     canCancel = client.CanCancel;
                     client.CancelLogin();
-                });
-                Assert.True(canCancel);
-                Assert.Equal("Cancelled", Final(events).Item1);
-                silent.Stop();
-            }
+                }
+            });
+            Assert.True(canCancel);
+            Assert.Equal("Cancelled", Final(events).Item1);
+            silent.Stop();
         }
 
         [Fact]
@@ -174,11 +166,17 @@ namespace EvteTo.Vim.Client.Tests
         }
 
         [Fact]
-        public void StartUpWithoutUriThrows()
+        public void MissingUriOrUserNameIsRefused()
         {
             var map = Map("secret");
             map.Remove("uri");
             Assert.Throws<ArgumentNullException>(() => VimClient.CreateInstance().StartUp(map, new string[0], (status, details) => { }));
+
+            map = Map("secret");
+            map.Remove("username");
+            var events = Launcher.Login(map, new string[0]);
+            Assert.Equal("Box", Final(events).Item1);
+            Assert.Contains("specMap.username", (string)Final(events).Item2);
         }
     }
 }
