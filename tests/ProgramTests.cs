@@ -39,5 +39,15 @@ namespace EvteTo.Vim.Client.Tests
                 Assert.Equal(0, exitCode);
             }
         }
+
+        [Fact]
+        public void HelpOrALoginWithoutPasswordPrintsTheUsage()
+        {
+            int exitCode;
+            Assert.StartsWith("usage: ", Run("--help", out exitCode));
+            Assert.Equal(0, exitCode);
+            Assert.StartsWith("usage: ", Run("-l admin@127.0.0.1", out exitCode));
+            Assert.Equal(1, exitCode);
+        }
     }
 }
