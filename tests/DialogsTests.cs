@@ -54,7 +54,7 @@ namespace EvteTo.Vim.Client.Tests
         {
             Log.Init(Path.GetTempFileName(), Log.Enabled, true, false);
             new CommandLine().ParseCommandLine(new[] { "-a" });
-            Assert.Equal("Common.Util.Unknown", Dialogs.GetDialogMessage(new Exception("Vmdb error 7")));
+            Assert.Equal("An unknown error occurred.", Dialogs.GetDialogMessage(new Exception("Vmdb error 7")));
             Assert.Equal("Other error", Dialogs.GetDialogMessage(new Exception("Other error")));
             Assert.Contains("Assertion failed in VpxDebug: Vmdb error in client code: Vmdb error 7", Launcher.ReadLog());
         }

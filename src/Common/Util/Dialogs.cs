@@ -96,12 +96,12 @@ namespace EvteTo.Vim.Client.Common.Util
             string text = e.Message;
 
             // Messages starting with "Vmdb error" raise a debug assert and are replaced by a fixed
-            // string rather than shown raw.
+            // message in the current locale rather than shown raw.
             if (text.StartsWith("Vmdb error"))
             {
                 VpxDebug.Assert(false, "Vmdb error in client code: " +
                 text + "\n" + e.StackTrace);
-                text = "Common.Util.Unknown";
+                text = Strings.ResourceManager.GetString("Common.Util.Unknown", I18N.GetLocale());
 
             }
             return text;
