@@ -125,7 +125,10 @@ namespace EvteTo.Vim.Client.Common.Localization
                 // SortedList keys on the zone index, so the list comes back ordered by index. A
                 // zone without an Index value, or two zones sharing an index, makes this throw.
                 list.Add((int)indexObject, strValue);
+                keyTimeZone.Close();
             }
+            keyZone.Close();
+            keyMachine.Close();
 
             return list;
         }
