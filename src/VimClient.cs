@@ -74,7 +74,7 @@ namespace EvteTo.Vim.Client
             // other than the one holding LoginMain.
             if (_service.GetType().Assembly != typeof(LoginMain).Assembly)
             {
-                VirtualInfrastructure.LoginMain.SetupMultiServiceGroup(_service as VcServiceInternal);
+                LoginMain.SetupMultiServiceGroup(_service as VcServiceInternal);
             }
         }
 
@@ -327,7 +327,7 @@ namespace EvteTo.Vim.Client
             spec.CommandLineOptions = _commandLine.VICommandLine;
             
             spec.Log = _logger;
-            spec.SoapServiceInfo = (ISoapServiceInfo)new VirtualInfrastructure.Soap.SoapServiceInfo(null);
+            spec.SoapServiceInfo = new SoapServiceInfo(null);
             return spec;
         }
 
