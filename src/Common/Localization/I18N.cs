@@ -144,38 +144,38 @@ namespace EvteTo.Vim.Client.Common.Localization
             if (String.IsNullOrEmpty(fileName) || String.IsNullOrEmpty(dllPath))
                 return String.Empty;
 
-            string m_fileLoc = dllPath;
-            if (!m_fileLoc.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                m_fileLoc += Path.DirectorySeparatorChar.ToString();
+            string fileLoc = dllPath;
+            if (!fileLoc.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                fileLoc += Path.DirectorySeparatorChar.ToString();
 
             string fName = Path.DirectorySeparatorChar + fileName;
-            if (File.Exists(m_fileLoc + m_ci.Name + fName))
+            if (File.Exists(fileLoc + m_ci.Name + fName))
             {
-                return m_fileLoc + m_ci.Name + fName;
+                return fileLoc + m_ci.Name + fName;
             }
 
             //culture names which differ only with region might be shared one resource
-            if (File.Exists(m_fileLoc + m_ci.TwoLetterISOLanguageName + fName))
+            if (File.Exists(fileLoc + m_ci.TwoLetterISOLanguageName + fName))
             {
-                return m_fileLoc + m_ci.TwoLetterISOLanguageName + fName;
+                return fileLoc + m_ci.TwoLetterISOLanguageName + fName;
             }
 
-            if (File.Exists(m_fileLoc + def_ci.Name + fName))
+            if (File.Exists(fileLoc + def_ci.Name + fName))
             {
-                return m_fileLoc + def_ci.Name + fName;
+                return fileLoc + def_ci.Name + fName;
             }
 
-            if (File.Exists(m_fileLoc + def_ci.TwoLetterISOLanguageName + fName))
+            if (File.Exists(fileLoc + def_ci.TwoLetterISOLanguageName + fName))
             {
-                return m_fileLoc + def_ci.TwoLetterISOLanguageName + fName;
+                return fileLoc + def_ci.TwoLetterISOLanguageName + fName;
             }
 
-            if (File.Exists(m_fileLoc + "en" + fName))
+            if (File.Exists(fileLoc + "en" + fName))
             {
-                return m_fileLoc + "en" + fName;
+                return fileLoc + "en" + fName;
             }
 
-            return String.Concat(m_fileLoc, fileName);
+            return String.Concat(fileLoc, fileName);
         }
 
         /// <summary>
@@ -189,9 +189,9 @@ namespace EvteTo.Vim.Client.Common.Localization
             if (String.IsNullOrEmpty(fileName) || String.IsNullOrEmpty(dllPath))
                 return String.Empty;
 
-            string m_fileLoc = dllPath;
-            if (!m_fileLoc.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                m_fileLoc += Path.DirectorySeparatorChar.ToString();
+            string fileLoc = dllPath;
+            if (!fileLoc.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                fileLoc += Path.DirectorySeparatorChar.ToString();
 
             string fName = Path.DirectorySeparatorChar + fileName;
 
@@ -204,35 +204,35 @@ namespace EvteTo.Vim.Client.Common.Localization
                 {
                     // Strips the separator appended above, so returned directories never end in a
                     // separator.
-                    return m_fileLoc.Substring(0, m_fileLoc.Length - 1);
+                    return fileLoc.Substring(0, fileLoc.Length - 1);
                 }
             }
 
-            if (File.Exists(m_fileLoc + m_ci.Name + fName))
+            if (File.Exists(fileLoc + m_ci.Name + fName))
             {
-                return m_fileLoc + m_ci.Name;
+                return fileLoc + m_ci.Name;
             }
 
-            if (File.Exists(m_fileLoc + m_ci.TwoLetterISOLanguageName + fName))
+            if (File.Exists(fileLoc + m_ci.TwoLetterISOLanguageName + fName))
             {
-                return m_fileLoc + m_ci.TwoLetterISOLanguageName;
+                return fileLoc + m_ci.TwoLetterISOLanguageName;
             }
 
-            if (File.Exists(m_fileLoc + def_ci.Name + fName))
+            if (File.Exists(fileLoc + def_ci.Name + fName))
             {
-                return m_fileLoc + def_ci.Name;
+                return fileLoc + def_ci.Name;
             }
 
-            if (File.Exists(m_fileLoc + def_ci.TwoLetterISOLanguageName + fName))
+            if (File.Exists(fileLoc + def_ci.TwoLetterISOLanguageName + fName))
             {
-                return m_fileLoc + def_ci.TwoLetterISOLanguageName;
+                return fileLoc + def_ci.TwoLetterISOLanguageName;
             }
 
-            if (File.Exists(m_fileLoc + "en" + fName))
+            if (File.Exists(fileLoc + "en" + fName))
             {
-                return m_fileLoc + "en";
+                return fileLoc + "en";
             }
-            return m_fileLoc.Substring(0, m_fileLoc.Length - 1);
+            return fileLoc.Substring(0, fileLoc.Length - 1);
         }
 
         public static bool IsEnglishText(string strTxt)
@@ -242,8 +242,8 @@ namespace EvteTo.Vim.Client.Common.Localization
 
             // Accepts at most 80 characters from the allowed set; longer text is reported as not
             // English.
-            const string CADFS = @"(^[0-9a-zA-Z_ -;:,~!@#%&=<>~\(\)\.\$\^\`\'\" + "\"" + @"\&\{\}\[\]\|\*\+\?]{0,80}$)";
-            return Regex.IsMatch(strTxt, CADFS);
+            const string englishTextPattern = @"(^[0-9a-zA-Z_ -;:,~!@#%&=<>~\(\)\.\$\^\`\'\" + "\"" + @"\&\{\}\[\]\|\*\+\?]{0,80}$)";
+            return Regex.IsMatch(strTxt, englishTextPattern);
         }
 
         #endregion
