@@ -40,7 +40,7 @@ namespace EvteTo.Vim.Client
         /// Default trace set; a -log value that starts with '+' adds to it, and any other non-empty
         /// value replaces it.
         /// </summary>
-        private VirtualInfrastructure.Utils.Log.TraceType mTraceType = Log.Enabled;
+        private Log.TraceType mTraceType = Log.Enabled;
         private int? mSyncTimeout;
         private int? mAsyncTimeout;
 
@@ -135,7 +135,7 @@ namespace EvteTo.Vim.Client
             }
         }
 
-        public VirtualInfrastructure.Utils.Log.TraceType TraceFlags
+        public Log.TraceType TraceFlags
         {
             get
             {
@@ -286,8 +286,7 @@ namespace EvteTo.Vim.Client
 
         public void PrintVersion()
         {
-            string output = "vSphere Client 5.5.0, build 1396308";
-            Console.WriteLine(output);
+            Console.WriteLine("vSphere Client 5.5.0, build 1396308");
 
         }
 
